@@ -155,7 +155,7 @@ public sealed class DiagnosticsService : IDisposable
     {
         try
         {
-            using RegistryKey? key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
+            using RegistryKey? key = Registry.LocalMachine?.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
             if (key is null) return Environment.OSVersion.VersionString;
             string name = key.GetValue("ProductName") as string ?? "Windows";
             string disp = key.GetValue("DisplayVersion") as string ?? key.GetValue("ReleaseId") as string ?? "";

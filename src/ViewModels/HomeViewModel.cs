@@ -65,7 +65,7 @@ public sealed partial class HomeViewModel : ObservableObject
         // it, selecting that profile would apply it and restart the stream in a loop. A null
         // selection (no matching profile) applies nothing.
         if (_syncingProfile || value is null) return;
-        Controller.ApplyProfile(value, restart: true);
+        Controller.ApplyProfile(value, restartIfStreaming: true);
     }
 
     partial void OnShowStatsChanged(bool value)

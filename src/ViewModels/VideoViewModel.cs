@@ -219,11 +219,11 @@ public sealed partial class VideoViewModel : ObservableObject
     [RelayCommand]
     private void ApplySelectedProfile()
     {
-        if (SelectedProfile is { } p) Controller.ApplyProfile(p, organize: true);
+        if (SelectedProfile is { } p) Controller.ApplyProfile(p, restartIfStreaming: true);
     }
 
     [RelayCommand]
-    private void AutoMode() => Controller.ApplyAutoMode(organize: true);
+    private void AutoMode() => Controller.ApplyAutoMode(announce: true);
 
     [RelayCommand]
     private void SaveAsProfile()

@@ -1,0 +1,12 @@
+using System.Windows;
+
+namespace PhoneCamPro;
+
+/// <summary>The frame that hosts the screens; its DataContext is the <see cref="AppHost"/>.</summary>
+public partial class MainWindow : Window
+{
+    public MainWindow()
+    {
+        InitializeComponent();
+    }
+}
