@@ -29,6 +29,12 @@ public sealed class AppHost
         Wizard = new WizardViewModel(Settings, Session, Qr);
         StatsOverlay = new StatsOverlayViewModel(Session);
 
+        // Home shows the pairing QR while no phone is connected: it is made once the engine has
+        // told the PC's name and addresses, and the engine gets its token.
+        Session.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(SessionState.EngineReady) && Session.EngineReady) Qr.EnsureFresh();
+        };
         Engine.Connected += (_, _) => Controller.InitializeForDevice();
         Engine.Disconnected += (_, _) => Controller.Draft.Clear();
         Engine.PairRequested += (_, request) =>

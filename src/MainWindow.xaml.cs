@@ -9,4 +9,9 @@ public partial class MainWindow : Window
     {
         InitializeComponent();
     }
+
+    private async void OnInstallMic(object sender, RoutedEventArgs e)
+    {
+        if (DataContext is AppHost host) await host.InstallMicDriverAsync();
+    }
 }

@@ -10,13 +10,16 @@ public class WizardTests
     {
         using var app = new TestApp(phone => phone["paired"] = false, wizardDone: false);
         var wizard = app.Host.Wizard;
-        Assert.True(wizard.IsOpen);
-        app.WaitFor(() => app.Session.EngineReady);
-        while (wizard.Step != WizardStep.Emparejar) wizard.NextCommand.Execute(null);
-        Assert.NotNull(app.Host.Qr.Png);
-        Assert.Contains(app.Host.Qr.Token, app.Host.Qr.Uri);
+        Assert.Equal((true, WizardStep.Bienvenida, "Empezar"), (wizard.IsOpen, wizard.Step, wizard.NextLabel));
+        wizard.NextCommand.Execute(null);
+        wizard.BackCommand.Execute(null);
+        wizard.BackCommand.Execute(null);
+        Assert.Equal(WizardStep.Bienvenida, wizard.Step);
 
+        // The pairing QR is made once the engine is ready; the phone scans it and asks to pair.
         app.WaitFor(() => app.Dialogs.PairRequests.Count == 1, "pair request");
+        Assert.Contains(app.Host.Qr.Token, app.Host.Qr.Uri);
+        Assert.NotNull(app.Host.Qr.Png);
         Assert.Equal(WizardStep.Confirmar, wizard.Step);
         Assert.Equal("Pixel de prueba", wizard.PendingDeviceName);
         Assert.Matches(@"^\d{3} \d{3}$", wizard.PendingCode);
@@ -37,8 +40,6 @@ public class WizardTests
     public void SkipClosesAndARejectedPhoneDoesNotConnect()
     {
         using var app = new TestApp(phone => phone["paired"] = false, wizardDone: false);
-        app.WaitFor(() => app.Session.EngineReady);
-        app.Host.Qr.EnsureFresh();
         app.WaitFor(() => app.Dialogs.PairRequests.Count == 1, "pair request");
         app.Dialogs.PairRequests[0].Respond(false);
         app.Host.Wizard.SkipCommand.Execute(null);

@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace PhoneCamPro.Views;
+
+public partial class WizardView : UserControl
+{
+    public WizardView()
+    {
+        InitializeComponent();
+    }
+}
