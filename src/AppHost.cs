@@ -30,13 +30,18 @@ public sealed class AppHost
         StatsOverlay = new StatsOverlayViewModel(Session);
 
         // Home shows the pairing QR while no phone is connected: it is made once the engine has
-        // told the PC's name and addresses, and the engine gets its token.
+        // told the PC's name and addresses, renewed when a phone leaves, and the engine gets its
+        // token.
         Session.PropertyChanged += (_, e) =>
         {
             if (e.PropertyName == nameof(SessionState.EngineReady) && Session.EngineReady) Qr.EnsureFresh();
         };
         Engine.Connected += (_, _) => Controller.InitializeForDevice();
-        Engine.Disconnected += (_, _) => Controller.Draft.Clear();
+        Engine.Disconnected += (_, _) =>
+        {
+            Controller.Draft.Clear();
+            Qr.EnsureFresh();
+        };
         Engine.PairRequested += (_, request) =>
         {
             Wizard.OnPairRequest(request);

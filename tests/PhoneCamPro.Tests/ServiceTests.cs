@@ -39,3 +39,24 @@ public class ServiceTests
         Assert.Empty(notifications.Items);
     }
 }
+
+public class StartTests
+{
+    [Fact]
+    public void StartRunsTheEngineAndShutdownSavesStopsAndClosesTheLog()
+    {
+        using var app = new TestApp(start: false);
+        app.Host.Start();
+        app.WaitFor(() => app.Host.Engine.Status == Engine.EngineStatus.Connected, "engine");
+        Assert.False(app.Host.Wizard.IsOpen);
+        app.Host.Settings.Current.RecordingContainer = "mkv";
+
+        app.Host.Shutdown();
+        Assert.Equal(Engine.EngineStatus.Stopped, app.Host.Engine.Status);
+        Assert.Equal("mkv", new SettingsService(app.DataDir).Current.RecordingContainer);
+        app.Host.Log.Info("after shutdown");
+        string log = Path.Combine(app.DataDir, "logs", $"ui-{DateTime.Now:yyyyMMdd}.log");
+        Assert.DoesNotContain("after shutdown", File.ReadAllText(log));
+        Assert.False(app.Host.Engine.StopStream());
+    }
+}
