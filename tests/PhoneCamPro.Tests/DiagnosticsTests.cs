@@ -87,9 +87,9 @@ public class DiagnosticsTests
 
         string info = vm.BuildSystemInfo();
         Assert.Contains("(estado: Connected)", info);
-        Assert.Contains("Teléfono conectado: Google Pixel 8", info);
+        Assert.Contains("Teléfono conectado: Acme Phone S1", info);
         Assert.Contains("Configuración efectiva: cámara 0 1920x1080@30", info);
-        Assert.Contains("Pixel de prueba", info);
+        Assert.Contains("Teléfono de prueba", info);
     }
 
     [Fact]

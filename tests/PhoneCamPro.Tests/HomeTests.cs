@@ -67,7 +67,7 @@ public class HomeTests
         app.Host.Start();
         app.Streaming();
         app.WaitFor(() => app.Session.PhoneStatus is not null);
-        Assert.Equal(("Google Pixel 8 · Wi-Fi", true), (home.StatusText, home.ShowPreview));
+        Assert.Equal(("Acme Phone S1 · Wi-Fi", true), (home.StatusText, home.ShowPreview));
         Assert.Equal(("1080p", "30", "H.264", "Bitrate"), (home.ResolutionChip, home.FpsChip, home.CodecChip, home.BitrateChipCaption));
         Assert.Equal(("82% · cargando", "", "Decodificación por GPU"), (home.BatteryText, home.ThermalText, home.DecoderText));
 

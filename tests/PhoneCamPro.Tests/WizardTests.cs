@@ -21,14 +21,14 @@ public class WizardTests
         Assert.Contains(app.Host.Qr.Token, app.Host.Qr.Uri);
         Assert.NotNull(app.Host.Qr.Png);
         Assert.Equal(WizardStep.Confirmar, wizard.Step);
-        Assert.Equal("Pixel de prueba", wizard.PendingDeviceName);
+        Assert.Equal("Teléfono de prueba", wizard.PendingDeviceName);
         Assert.Matches(@"^\d{3} \d{3}$", wizard.PendingCode);
 
         app.Dialogs.PairRequests[0].Respond(true);
         app.WaitFor(() => app.Session.IsConnected, "connect");
         Assert.Equal(WizardStep.Listo, wizard.Step);
         Assert.Single(app.Session.PairedDevices);
-        Assert.Equal("Google Pixel 8 está conectado por USB.", wizard.ConnectedText);
+        Assert.Equal("Acme Phone S1 está conectado por USB.", wizard.ConnectedText);
 
         wizard.NextCommand.Execute(null);
         Assert.False(wizard.IsOpen);
