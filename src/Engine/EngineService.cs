@@ -223,13 +223,7 @@ public sealed partial class EngineService : ObservableObject
                 s.Reconnecting = true;
                 break;
             case "disconnected":
-                EndStream();
-                s.IsRecording = false;
-                s.PhoneStatus = null;
-                s.IsConnected = false;
-                s.Device = null;
-                s.Transport = "";
-                s.Address = "";
+                DropPhone();
                 s.Reconnecting = (bool?)msg["reconnecting"] ?? false;
                 SetStatus(EngineStatus.Ready, L.T("Motor listo"), L.T("Esperando al teléfono"));
                 Disconnected?.Invoke(this, EventArgs.Empty);
@@ -279,16 +273,22 @@ public sealed partial class EngineService : ObservableObject
         _session.Stats = null;
     }
 
+    /// <summary>The phone is gone, and with it the stream, the recording and its status.</summary>
+    private void DropPhone()
+    {
+        EndStream();
+        _session.IsRecording = false;
+        _session.PhoneStatus = null;
+        _session.IsConnected = false;
+        _session.Device = null;
+        _session.Transport = "";
+        _session.Address = "";
+    }
+
     private void OnExited(Process process)
     {
         if (_process is not null && _process != process) return;
-        if (_session.IsConnected)
-        {
-            EndStream();
-            _session.IsRecording = false;
-            _session.IsConnected = false;
-            _session.Device = null;
-        }
+        if (_session.IsConnected) DropPhone();
         _session.EngineReady = false;
         if (!_stopping)
         {
