@@ -31,10 +31,13 @@ public sealed class AppHost
 
         // Home shows the pairing QR while no phone is connected: it is made once the engine has
         // told the PC's name and addresses, renewed when a phone leaves, and the engine gets its
-        // token.
+        // token. The engine also gets the saved stats overlay choice, which Home could not send
+        // before the engine ran.
         Session.PropertyChanged += (_, e) =>
         {
-            if (e.PropertyName == nameof(SessionState.EngineReady) && Session.EngineReady) Qr.EnsureFresh();
+            if (e.PropertyName != nameof(SessionState.EngineReady) || !Session.EngineReady) return;
+            Qr.EnsureFresh();
+            Engine.SetStatsOverlay(Home.ShowStats);
         };
         Engine.Connected += (_, _) => Controller.InitializeForDevice();
         Engine.Disconnected += (_, _) =>

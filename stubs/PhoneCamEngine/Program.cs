@@ -139,6 +139,9 @@ sealed class StubEngine(JsonObject phone, string logsDir, bool usbOn)
             case "record_stop":
                 StopRecording();
                 break;
+            case "set_stats_overlay":
+                Log("info", $"Estadísticas en pantalla: {((bool?)msg["enabled"] == true ? "sí" : "no")}");
+                break;
             case "set_usb":
                 _usbOn = (bool?)msg["enabled"] ?? false;
                 EmitUsb();

@@ -46,8 +46,10 @@ public class StartTests
     public void StartRunsTheEngineAndShutdownSavesStopsAndClosesTheLog()
     {
         using var app = new TestApp(start: false);
+        app.Host.Home.ShowStats = true;
         app.Host.Start();
         app.WaitFor(() => app.Host.Engine.Status == Engine.EngineStatus.Connected, "engine");
+        app.WaitFor(() => app.Host.Log.Entries.Any(e => e.Message == "Estadísticas en pantalla: sí"), "saved stats overlay");
         Assert.False(app.Host.Wizard.IsOpen);
         app.Host.Settings.Current.RecordingContainer = "mkv";
 
