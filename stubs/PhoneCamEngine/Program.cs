@@ -199,10 +199,20 @@ sealed class StubEngine(JsonObject phone, string logsDir, bool usbOn)
         var now = DateTime.UtcNow;
         double seconds = (now - _lastTick).TotalSeconds;
         _lastTick = now;
+        if (!_connected) return;
+        // The phone reports its status while connected; the encoder's figures are zero while no
+        // stream runs.
+        int fps = _streaming ? (int?)_config["fps"] ?? 0 : 0;
+        long bitrate = _streaming ? _bitrate : 0;
+        var status = phone["status"]?.DeepClone().AsObject() ?? new();
+        status["fps"] = fps;
+        status["bitrate"] = bitrate;
+        status["targetBitrate"] = bitrate;
+        status["encoderQueue"] = 0;
+        Emit(new JsonObject { ["type"] = "phone_status", ["status"] = status });
         if (!_streaming) return;
         string codec = (string?)_config["codec"] ?? "";
         bool hwDecode = _pc["decoders"]!.AsArray().Any(d => (string?)d!["codec"] == codec && (bool?)d["hw"] == true);
-        int fps = (int?)_config["fps"] ?? 0;
         Emit(new JsonObject
         {
             ["type"] = "stats",
@@ -217,12 +227,6 @@ sealed class StubEngine(JsonObject phone, string logsDir, bool usbOn)
                 ["vcamClients"] = 0, ["vcamInUse"] = false, ["transport"] = _transport,
             },
         });
-        var status = phone["status"]?.DeepClone().AsObject() ?? new();
-        status["fps"] = fps;
-        status["bitrate"] = _bitrate;
-        status["targetBitrate"] = _bitrate;
-        status["encoderQueue"] = 0;
-        Emit(new JsonObject { ["type"] = "phone_status", ["status"] = status });
         if (_recording is not null)
         {
             // The file grows by what the running bitrate would have written since the last tick.

@@ -65,11 +65,12 @@ public class HomeTests
         var home = app.Host.Home;
         Assert.Equal(("Ningún teléfono conectado", true), (home.StatusText, home.ShowEmpty));
         app.Host.Start();
+        app.Connected().WaitFor(() => app.Session.PhoneStatus is not null, "status while idle");
+        Assert.Equal(("82% · cargando", "", true), (home.BatteryText, home.ThermalText, home.ShowReady));
         app.Streaming();
-        app.WaitFor(() => app.Session.PhoneStatus is not null);
         Assert.Equal(("Acme Phone S1 · Wi-Fi", true), (home.StatusText, home.ShowPreview));
         Assert.Equal(("1080p", "30", "H.264", "Bitrate"), (home.ResolutionChip, home.FpsChip, home.CodecChip, home.BitrateChipCaption));
-        Assert.Equal(("82% · cargando", "", "Decodificación por GPU"), (home.BatteryText, home.ThermalText, home.DecoderText));
+        Assert.Equal("Decodificación por GPU", home.DecoderText);
 
         home.ShowStats = true;
         Assert.True(app.Host.Settings.Current.ShowStats);
