@@ -36,8 +36,8 @@ public partial class DialogWindow : Window
     }
 
     /// <summary>
-    /// Trimmed, while the validator receives the untrimmed text; "  ab " validates as is and
-    /// returns "ab".
+    /// Trimmed, and the validator receives this same trimmed text; "  ab " validates and returns
+    /// as "ab".
     /// </summary>
     public string Value => Input.Text.Trim();
 
@@ -79,7 +79,7 @@ public partial class DialogWindow : Window
         // Validation runs only for prompts; a non-null message blocks closing and is shown.
         if (InputPanel.Visibility == Visibility.Visible && _validate != null)
         {
-            var err = _validate(Input.Text);
+            var err = _validate(Value);
             if (err != null)
             {
                 ErrorText.Text = err;
