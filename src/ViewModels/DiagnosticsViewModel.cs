@@ -58,6 +58,7 @@ public sealed partial class DiagnosticsViewModel : ObservableObject
 
         _session.PropertyChanged += OnSessionChanged;
         _session.Decoders.CollectionChanged += (_, _) => RebuildDecoders();
+        RebuildDecoders();
         RebuildStats();
     }
 
