@@ -91,6 +91,8 @@ public sealed class DiagnosticsService : IDisposable
             }
             catch (IOException)
             {
+                // Disposing releases the file handle; its final flush can fail the same way.
+                try { _uiLog?.Dispose(); } catch (IOException) { }
                 _uiLog = null;
             }
         }
