@@ -33,10 +33,10 @@ public sealed partial class HomeViewModel : ObservableObject
         ShowStats = settings.Current.ShowStats;
 
         Session.PropertyChanged += OnSessionChanged;
-        // Device list changes alter every USB-derived value, including the transport switch
-        // offers.
+        // Device list and address changes alter every USB-derived value, including the transport
+        // switch offers.
         Session.UsbDevices.CollectionChanged += (_, _) => NotifyUsb();
-        Session.Addresses.CollectionChanged += (_, _) => OnPropertyChanged(nameof(AddressesText));
+        Session.Addresses.CollectionChanged += (_, _) => NotifyUsb();
         Draft.PropertyChanged += OnDraftChanged;
         Controller.PropertyChanged += (_, e) =>
         {
